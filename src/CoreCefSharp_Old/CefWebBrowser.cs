@@ -205,10 +205,23 @@ namespace quameVik.CoreCefSharp
         }
         private void browser_LoadingStateChanged(object sender, CefSharp.LoadingStateChangedEventArgs e)
         {
+            InvokeOnUiThreadIfRequired(this, () => ShowWait(e.IsLoading && ShowLoadingWait && _firstLoading));
             var handler = LoadStateChanged;
             if (handler != null)
                 handler(sender, e);
 
+        }
+        private void ShowWait(bool show)
+        {
+            if (show && _pnlWait == null)
+            {
+                _pnlWait = new Panel { BackColor = LoadingColor, Size = new Size(this.Width + this.Left * 2, this.Height + this.Top * 2) };
+                _pnlWait.Controls.Add(new PictureBox { Image = LoadingGif, SizeMode = PictureBoxSizeMode.CenterImage, Dock = DockStyle.Fill });
+                this.Controls.Add(_pnlWait);
+            }
+            if (_pnlWait == null) return;
+            _pnlWait.Visible = show;
+            if (show) _pnlWait.BringToFront();
         }
         private void browser_StatusMessage(object sender, StatusMessageEventArgs e)
         {
