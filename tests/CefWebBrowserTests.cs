@@ -267,15 +267,18 @@ namespace CoreCefSharp.Tests
             var subprocess = Path.Combine(_folder, "CefSharp.BrowserSubprocess");
             File.Copy("/bin/sleep", subprocess);
             var process = Process.Start(subprocess, "30");
+            var other = Host(new CefWebBrowser());
             var cweb = Host(new CefWebBrowser());
             var browser = cweb.Controls.OfType<ChromiumWebBrowser>().Single();
+            other.Dispose();
+            Assert.False(process.HasExited);
             cweb.Dispose();
             Assert.True(process.HasExited);
             Assert.True(browser.IsDisposed);
         }
 
         [Fact]
-        public void NavigatedSkipsImagesBlankAndVoidAndNavigatingNeedsShowLoadingWait()
+        public void NavigatedAndNavigatingSkipImagesBlankAndVoid()
         {
             var download = Page("download?file=image.png", "");
             var last = Page("last.html", "");
@@ -286,7 +289,7 @@ namespace CoreCefSharp.Tests
                 cweb.Navigate(url);
             WaitFor(() => _navigated.Contains(new Uri(last)));
             Assert.Equal(new[] { new Uri(download), new Uri(last) }, _navigated);
-            Assert.Equal(0, navigating);
+            Assert.Equal(2, navigating);
             cweb.Navigate("");
             Assert.Equal(new Uri(last), cweb.Url);
         }

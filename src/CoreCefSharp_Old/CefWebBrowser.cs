@@ -51,6 +51,7 @@ namespace quameVik.CoreCefSharp
         private IntPtr _browserHandle = IntPtr.Zero;
         private ChromiumWebBrowser _browser = null;
         private bool _firstLoading = true;
+        private static int _openBrowsers = 0;
         private bool _showLoading = false;
         private Panel _pnlWait = null;
         private BoundJSObject _browserDeviceList = null;
@@ -78,6 +79,7 @@ namespace quameVik.CoreCefSharp
             if (!string.IsNullOrWhiteSpace(urlStr)) Url = new Uri(urlStr);
             _browserDeviceList = new BoundJSObject();
             _browserJsMethod = new BoundJSObject();
+            System.Threading.Interlocked.Increment(ref _openBrowsers);
 
             _browser = new ChromiumWebBrowser(urlStr, null) 
             { 
@@ -157,7 +159,9 @@ namespace quameVik.CoreCefSharp
 
         protected override void Dispose(bool disposing)
         {
-            KillProcess();
+            //Browser subprocesses are shared by every browser, so end them with the last one
+            if (!IsDisposed && System.Threading.Interlocked.Decrement(ref _openBrowsers) == 0)
+                KillProcess();
             _browser.Dispose();
             Navigated = null;
             NavigateError = null;
@@ -265,7 +269,6 @@ namespace quameVik.CoreCefSharp
         {
             try
             {
-                if (!ShowLoadingWait || !_firstLoading) return; 
                 //If Navigating is cancel,there will be not any navigating to next page
                 if (!string.IsNullOrEmpty(e.Url)
                     && !IsInvalidateUrl(e.Url)
