@@ -229,7 +229,10 @@ namespace CoreCefSharp.Tests
         [Fact]
         public void IsResizedGivesAControlSizedToZeroItsLastSize()
         {
-            var cweb = Host(new CefWebBrowser { IsResized = true });
+            var cweb = Host(new CefWebBrowser());
+            _form.Width += 100;
+            Assert.Equal(cweb.Size, cweb.Controls.OfType<ChromiumWebBrowser>().Single().Size);
+            cweb.IsResized = true;
             cweb.Refresh();
             var size = cweb.Size;
             cweb.IsResized = false;

@@ -444,7 +444,7 @@ namespace quameVik.CoreCefSharp
         {
             try
             {
-                if (!IsResized) return;
+                if (!IsResized) { base.OnSizeChanged(e); return; }
                 if (this.Parent != null)
                 {
                     if (this.Parent.Width == 0 || this.Parent.Height == 0)
