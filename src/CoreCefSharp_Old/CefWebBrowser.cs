@@ -170,7 +170,7 @@ namespace quameVik.CoreCefSharp
             base.Dispose(disposing);
         }
         
-        private bool IsInvalidateUrl(string urlPath)
+        private bool IsImageUrl(string urlPath)
         {
             return (urlPath.EndsWith(".gif", StringComparison.OrdinalIgnoreCase) ||
                 urlPath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ||
@@ -248,7 +248,7 @@ namespace quameVik.CoreCefSharp
             try
             {
                 if (!string.IsNullOrEmpty(e.Url)
-                    && !IsInvalidateUrl(e.Url)
+                    && !IsImageUrl(e.Url)
                     && !string.Equals(e.Url, __ABOUT_BLANK__, StringComparison.InvariantCultureIgnoreCase)
                     && !string.Equals(e.Url, __JS_VOID__, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -271,7 +271,7 @@ namespace quameVik.CoreCefSharp
             {
                 //If Navigating is cancel,there will be not any navigating to next page
                 if (!string.IsNullOrEmpty(e.Url)
-                    && !IsInvalidateUrl(e.Url)
+                    && !IsImageUrl(e.Url)
                     && !string.Equals(e.Url, __ABOUT_BLANK__, StringComparison.InvariantCultureIgnoreCase)
                     && !string.Equals(e.Url, __JS_VOID__, StringComparison.InvariantCultureIgnoreCase))
                 {
